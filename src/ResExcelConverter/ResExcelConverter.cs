@@ -424,7 +424,7 @@ namespace ExcelConverter
                                 {
                                     char[] sourceStr = file_name.ToCharArray();
                                     UnicodeTOArabic(sourceStr, sourceStr.Length);
-                                    file_name = new string(sourceStr);
+                                    file_name = new string(sourceStr).Replace("\0", "");
                                 }
                             }
                             strLine = string.Format("string={0}\r\n", file_name);
@@ -810,14 +810,12 @@ namespace ExcelConverter
                 ligature = _GetLigature(Prev, Char, cur);
             if (ligature != 0)
             {
-                if (pIgnoreNext != 0)
-                    pIgnoreNext = 1;
+                pIgnoreNext = 1;
                 PrevAffectsNextJoining = 0;
                 return (char)ligature;
             }
 
-            if (pIgnoreNext != 0)
-                pIgnoreNext = 0;
+            pIgnoreNext = 0;
             if (GUI_BIDI_IsNSM(Next) != 0 && Char != 0)
                 Next = NNext;
 
@@ -910,6 +908,14 @@ namespace ExcelConverter
                 str[i] = convertedChar;
                 i = i + 1;
                 prevChar = sourceChar;
+                // the next char is in the ligature: mark it to be left out
+                if (nIgnoreNext != 0)
+                {
+                    prevChar = str[i];
+                    str[i] = '\0';
+                    i = i + 1;
+                    nIgnoreNext = 0;
+                }
 
             }
 
