@@ -48,14 +48,7 @@ namespace N_MicrosoftExcelClient
             }
             string strSheetName = Regex.Match(strSQL, @"\[(.*)\$\]").Groups[1].Value;
             IWorkbook workbook = WorkbookFactory.Create(m_Stream);
-            ISheet sheet = null;
-            for (int i = 0; i < workbook.NumberOfSheets; i++)
-            {
-                if (string.Equals(workbook.GetSheetName(i), strSheetName, StringComparison.OrdinalIgnoreCase))
-                {
-                    sheet = workbook.GetSheetAt(i);
-                }
-            }
+            ISheet sheet = workbook.GetSheet(strSheetName); // name matched ignoring case
             if (sheet == null)
             {
                 throw new ArgumentException("No sheet " + strSheetName + " in " + m_strPathName);
