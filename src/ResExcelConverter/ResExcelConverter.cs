@@ -323,7 +323,6 @@ namespace ExcelConverter
                 return false;
             }
             FileStream fs = new FileStream(strOutPath, FileMode.Create);
-            MemoryStream ms = new MemoryStream();
             StreamWriter sw = new StreamWriter(fs, Encoding.Unicode);
 
             /// Get target code page of every language
@@ -355,8 +354,7 @@ namespace ExcelConverter
                     try
                     {
                         nCodePage = System.Text.Encoding.GetEncoding(language).WindowsCodePage;
-                        m_LanguageName2CodePage[language] = nCodePage
-                            ; //加入映射表以后不用每次都去识别
+                        m_LanguageName2CodePage[language] = nCodePage; //加入映射表以后不用每次都去识别
                     }
                     catch (Exception)
                     {
@@ -379,7 +377,6 @@ namespace ExcelConverter
             sw.Write(strLine);
 
             /// write to file name at first line
-            int Cnt = 0;
             foreach (DataRow dr in dt.Rows)
             {
                 for (int i = 0; i < dt.Columns.Count; i++)
@@ -435,7 +432,6 @@ namespace ExcelConverter
                 /// change line
                 strLine = string.Format("\r\n");
                 sw.Write(strLine);
-                Cnt++;
             }
 
             /// add [RESLAN] section by default
@@ -468,7 +464,6 @@ namespace ExcelConverter
                 sw.Write(strLine);
             }
             sw.Close();
-            ms.Close();
             fs.Close();
             m_ExcelClient.closeConnection();
 
