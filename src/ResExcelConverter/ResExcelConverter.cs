@@ -29,12 +29,12 @@ namespace ExcelConverter
             public ushort Initial;
             public ushort Medial;
 
-            public KEY_INFO(ushort isolated, ushort final, ushort initial, ushort media)
+            public KEY_INFO(ushort isolated, ushort final, ushort initial, ushort medial)
             {
                 Isolated = isolated;
                 Final = final;
                 Initial = initial;
-                Medial = media;
+                Medial = medial;
             }
         }
         // BASIC arabic presentation form, 42 char
@@ -790,7 +790,7 @@ namespace ExcelConverter
         char GUI__GetPresentationForm(char Char, char Next, char Prev, ref int pIgnoreNext, char NNext)
         {
             int i;
-            int cur, prv, next, ligature;
+            int cur, form, next, ligature;
             int idx = _GetTableIndex(Char);
             if (idx == 0)
             {
@@ -831,29 +831,29 @@ namespace ExcelConverter
             }
             else if (cur == 0 && next != 0)
             {
-                prv = _aKeyInfo[idx].Initial;
+                form = _aKeyInfo[idx].Initial;
                 PrevAffectsNextJoining = 1;
-                if (prv != 0)
-                    Char = (char)prv;
+                if (form != 0)
+                    Char = (char)form;
                 else
                     Char = (char)_aKeyInfo[idx].Isolated;
 
             }
             else if (cur != 0 && next != 0)
             {
-                prv = _aKeyInfo[idx].Medial;
+                form = _aKeyInfo[idx].Medial;
                 PrevAffectsNextJoining = 1;
-                if (prv != 0)
-                    Char = (char)prv;
+                if (form != 0)
+                    Char = (char)form;
                 else
                     Char = (char)_aKeyInfo[idx].Isolated;
             }
             else if (cur != 0 && next == 0)
             {
-                next = _aKeyInfo[idx].Final;
+                form = _aKeyInfo[idx].Final;
                 PrevAffectsNextJoining = 0;
-                if (next != 0)
-                    Char = (char)next;
+                if (form != 0)
+                    Char = (char)form;
                 else
                     Char = (char)_aKeyInfo[idx].Isolated;
             }
@@ -863,9 +863,7 @@ namespace ExcelConverter
 
         private void UnicodeTOArabic(char[] str, int length)
         {
-            int i;
-
-            i = 0;
+            int i = 0;
 
             int nIgnoreNext = 0;
             char sourceChar;
@@ -873,7 +871,7 @@ namespace ExcelConverter
             char prevChar = '\0';
             char nextNextChar = '\0';
             char convertedChar;
-            int iscontain;
+            int isArabic;
             while (i < length)
             {
                 //check if end of string
@@ -889,9 +887,9 @@ namespace ExcelConverter
                     return;
 
                 //check if it is an Arabic character
-                iscontain = GUI__IsArabicCharacter(sourceChar);
+                isArabic = GUI__IsArabicCharacter(sourceChar);
                 //control character, keep them
-                if (iscontain != 0)
+                if (isArabic != 0)
                     convertedChar = GUI__GetPresentationForm(sourceChar, nextChar, prevChar, ref nIgnoreNext, nextNextChar);
                 else
                 {
